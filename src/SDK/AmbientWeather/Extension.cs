@@ -1,0 +1,541 @@
+/*
+ * Bridges a weather-station cloud account to the controller's weather device. The base extension
+ * calls ApplyConfigurationItems, which reads the username, password and station attributes into
+ * onValues. onValues checks the credentials once per distinct login with a throwaway client, then
+ * links the long-lived api client on a thread-pool thread. The api client's add and update
+ * callbacks arrive in onDevice, which binds the first station matching the configured name or ID
+ * and copies its readings onto the base device. tStation, tDevice, tLogin and tMaster carry that
+ * state between calls, and apiSyncRoot keeps Dispose and onAPI from racing over the api field.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+
+namespace SOLNOTEC.SDK.AmbientWeather
+{
+    public class Extension : SOLNOTEC.SDK.Host.CPLLCSDKExtension
+    {
+        private SOLNOTEC.SDK.Device.CPLLCSDKDeviceWeather sdkDevice = null;
+
+        /// <summary>
+        /// Long-lived client created lazily by onAPI and reused across credential changes; it is
+        /// only replaced with null, inside apiSyncRoot, by Dispose.
+        /// </summary>
+        private SOLNOTEC.Devices.SOLNOTECAmbientWeather api = null;
+        /// <summary>
+        /// Set under apiSyncRoot in Dispose so onAPI cannot create or relink a client afterwards;
+        /// onDevice also reads it without the lock to drop late callbacks.
+        /// </summary>
+        private volatile bool isDisposed = false;
+        private readonly object apiSyncRoot = new object();
+
+        private string baseUrl = SOLNOTEC.SDK.AmbientWeather.T.cc;
+        private string socketUrl = SOLNOTEC.SDK.AmbientWeather.T.cd;
+        /// <summary>
+        /// Station name or ID the installer asked for; empty accepts whichever station reports
+        /// first.
+        /// </summary>
+        private string tStation = String.Empty;
+        /// <summary>
+        /// ID of the station currently bound to the device, or empty while none is bound; it is
+        /// guarded by locking the base device.
+        /// </summary>
+        private string tDevice = String.Empty;
+        /// <summary>
+        /// Username whose station list is current; a change to a different non-empty username
+        /// invalidates the bound device.
+        /// </summary>
+        private string tSettings = String.Empty;
+        /// <summary>
+        /// Login the api client was last linked with, so unchanged credentials do not relink; it is
+        /// written from the configuration path and cleared from api callbacks.
+        /// </summary>
+        private volatile string tMaster = String.Empty;
+        /// <summary>
+        /// Last login that checkLogin confirmed as valid, which skips a repeat network check for
+        /// the same credentials.
+        /// </summary>
+        private volatile string tLogin = String.Empty;
+
+        /// <summary>
+        /// Constructor order matters: callbacks and addAttributes are assigned before
+        /// establishAttributes, which receives ApplyConfigurationItems, and Link comes last.
+        /// Failures are logged through onException and not rethrown, so the extension still loads.
+        /// </summary>
+        public Extension(Crestron.DeviceDrivers.EntityModel.DriverControllerCreationArgs args, Crestron.DeviceDrivers.SDK.DriverImplementationResources resources) : base(args, resources, eAsDevice(), eAsSettings(), SOLNOTEC.SDK.AmbientWeather.T.r_)
+        {
+            try
+            {
+                onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.cg, SOLNOTEC.SDK.AmbientWeather.T.r_, isTesting));
+                SOLNOTEC.Support.FillIns fillIns = new SOLNOTEC.Support.FillIns(System.Reflection.Assembly.GetExecutingAssembly(), SOLNOTEC.SDK.AmbientWeather.T.ai);
+                // Fill-in parameters can override both endpoints; the field defaults are passed
+                // again as the fallback argument.
+                baseUrl = fillIns.getParameter(SOLNOTEC.SDK.AmbientWeather.T.g_, SOLNOTEC.SDK.AmbientWeather.T.cc);
+                socketUrl = fillIns.getParameter(SOLNOTEC.SDK.AmbientWeather.T.h_, SOLNOTEC.SDK.AmbientWeather.T.cd);
+                sdkDevice = new SOLNOTEC.SDK.Device.CPLLCSDKDeviceWeather(this, _baseDevice());
+                sdkDevice.onConsole = toConsole;
+                sdkDevice.onException = onException;
+                sdkDevice.addAttributes = eAttributes;
+                useWrapper(sdkDevice, false);
+                sdkDevice.establishAttributes(ApplyConfigurationItems);
+                sdkDevice.establishProperties();
+                sdkDevice.Link();
+            }
+            catch(Exception e)
+            {
+                onException(SOLNOTEC.SDK.AmbientWeather.T.ch, e);
+            }
+        }
+
+        /// <summary>
+        /// The base Device is the instance built by eAsDevice, so this cast gives the
+        /// weather-specific view that onStation, onDevices and onDevice lock and update.
+        /// </summary>
+        private SOLNOTEC.BaseClass.SOLNOTECWeatherDevice _baseDevice()
+        {
+            return (SOLNOTEC.BaseClass.SOLNOTECWeatherDevice)Device;
+        }
+
+        /// <summary>
+        /// The api field is detached under the lock and the client is disposed outside it, so a
+        /// concurrent onAPI either sees isDisposed or finishes before the detach.
+        /// </summary>
+        public override void Dispose()
+        {
+            onConsole?.Invoke(SOLNOTEC.SDK.AmbientWeather.T.ce);
+            SOLNOTEC.Devices.SOLNOTECAmbientWeather hAPI;
+            lock (apiSyncRoot)
+            {
+                isDisposed = true;
+                hAPI = api;
+                api = null;
+            }
+            if (hAPI != null) hAPI.Dispose();
+            sdkDevice?.Dispose();
+            base.Dispose();
+        }
+
+        public override void debuggingChanged(bool on)
+        {
+            onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.cf, SOLNOTEC.SDK.AmbientWeather.T.r_, on));
+            api?.setConsole(on ? toConsole : null);
+        }
+
+        /// <summary>
+        /// Static because its result is passed to the base constructor before the instance exists;
+        /// it describes an unavailable placeholder station with an empty ID and every capability
+        /// enabled.
+        /// </summary>
+        private static SOLNOTEC.BaseClass.SOLNOTECBaseDevice eAsDevice()
+        {
+            return new SOLNOTEC.Devices.AmbientStation(String.Empty)
+            {
+                Name = SOLNOTEC.SDK.AmbientWeather.T.r_,
+                URL = SOLNOTEC.SDK.AmbientWeather.T.cn,
+                isAvailable = false,
+                hasTemperature = true,
+                hasHumidity = true,
+                hasPressure = true,
+                isStationPressure = true,
+                hasWind = true,
+                hasRain = true,
+                hasUV = true,
+                hasSolarRadiation = true,
+                hasLightning = true
+            };
+        }
+
+        /// <summary>
+        /// Also static for the base constructor call; these are fixed settings shared by every
+        /// instance.
+        /// </summary>
+        private static SOLNOTEC.SDK.Host.CPLLCSDKDeviceSettings eAsSettings()
+        {
+            return new SOLNOTEC.SDK.Host.CPLLCSDKDeviceSettings
+            {
+                isExtension = true,
+                licenseKey = SOLNOTEC.SDK.AmbientWeather.T.co,
+                isDevice = true,
+                hasActions = true,
+                hasEvents = true,
+                ui = SOLNOTEC.SDK.AmbientWeather.T.cp,
+                uiTitle = SOLNOTEC.SDK.AmbientWeather.T.cp,
+                iconOpen = SOLNOTEC.SDK.AmbientWeather.T.cq,
+                iconClose = SOLNOTEC.SDK.AmbientWeather.T.cq,
+                promptScreen = true,
+                promptPin = true,
+                promptTileOnly = true,
+                promptClick = false,
+                promptFields = false,
+                promptAuto = false,
+                promptFeedback = false,
+                promptPolling = false,
+                promptIcons = false,
+                defClick = false,
+                defFeedback = false,
+                defHome = false,
+                defRoom = true,
+                defTileOnly = false
+            };
+        }
+
+        /// <summary>
+        /// Registers the username, password and station string attributes, each with an empty
+        /// default; it runs through sdkDevice.addAttributes during establishAttributes.
+        /// </summary>
+        private void eAttributes()
+        {
+            onConsole?.Invoke(SOLNOTEC.SDK.AmbientWeather.T.cu);
+            DataDrivenSet.addString(SOLNOTEC.SDK.AmbientWeather.T.cv, SOLNOTEC.SDK.AmbientWeather.T.cx, SOLNOTEC.SDK.AmbientWeather.T.cz, String.Empty, false, false);
+            DataDrivenSet.addString(SOLNOTEC.SDK.AmbientWeather.T.cw, SOLNOTEC.SDK.AmbientWeather.T.da, SOLNOTEC.SDK.AmbientWeather.T.db, String.Empty, false, false);
+            DataDrivenSet.addString(SOLNOTEC.SDK.AmbientWeather.T.cy, SOLNOTEC.SDK.AmbientWeather.T.dc, SOLNOTEC.SDK.AmbientWeather.T.de, String.Empty, false, false);
+        }
+
+        /// <summary>
+        /// Returns errors collected in eDict; onValues adds entries keyed by attribute name when a
+        /// field is missing, the login fails or the station is unresolved.
+        /// </summary>
+        protected override Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors ApplyConfigurationItems(Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
+        {
+            try
+            {
+                onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.dg, SOLNOTEC.SDK.AmbientWeather.T.r_, action, stepId));
+                // The step named by T.di is skipped entirely and reports no errors.
+                if (stepId == T.di) return null;
+                base.ApplyConfigurationItems(action, stepId, values);
+                // An empty eDict after the base call means no errors were recorded, and only then
+                // are the credentials processed.
+                bool isMaster = eDict.Count == 0;
+                // PropertyValueChanged marks an interactive edit; only then are missing fields and
+                // station hints reported back into eDict.
+                bool isConfigure = action == Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction.PropertyValueChanged;
+                if (isMaster)
+                {      //The values are available during initialization, the first time this method is called and we can read them directly from DataDrivenSet
+                    sdkDevice.RetrieveAttributes();
+                    onValues(isConfigure);
+                    applyWrapper(false);
+                    onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.dh, SOLNOTEC.SDK.AmbientWeather.T.r_, eDict.Count));
+                }
+            }
+            catch (Exception e)
+            {
+                onException(SOLNOTEC.SDK.AmbientWeather.T.dj, e);
+            }
+            return handleApplyConfigurationItemsReturn();
+        }
+
+        /// <summary>
+        /// Each step returns early once there is nothing more to do, so a call with unchanged
+        /// credentials and station costs only string comparisons.
+        /// </summary>
+        private void onValues(bool isConfigure)
+        {
+            onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.dk, SOLNOTEC.SDK.AmbientWeather.T.r_, isConfigure));
+            string username = (DataDrivenSet.getString(T.cv) ?? "").Trim();
+            string password = (DataDrivenSet.getString(T.cw) ?? "").Trim();
+            string station = (DataDrivenSet.getString(T.cy) ?? "").Trim();
+            // Runs before the credential checks so a new station choice rebinds even when the
+            // credentials are missing.
+            if (station != tStation) onStation(station);
+            if (isConfigure) onDevices(station);
+            if (username == String.Empty || password == String.Empty)
+            {
+                // Reports only one field: a missing username takes precedence over a missing
+                // password.
+                if (isConfigure) eDict[username == String.Empty ? T.cv : T.cw] = T.dl;
+                return;
+            }
+            // Example: username "a" and password "b" give "a:b", which is compared against tLogin
+            // and tMaster as a single value.
+            string login = username + T.dm + password;
+            if (login != tLogin)
+            {
+                // A separate short-lived client does the check, so the long-lived api client is
+                // neither replaced nor relinked by a failed attempt.
+                SOLNOTEC.Devices.SOLNOTECAmbientWeather settings = new SOLNOTEC.Devices.SOLNOTECAmbientWeather();
+                settings.apiUrl = baseUrl;
+                settings.onException = onException;
+                settings.setConsole(isTesting ? toConsole : null);
+                bool? result;
+                try
+                {
+                    result = settings.checkLogin(username, password);
+                }
+                finally
+                {
+                    settings.Dispose();
+                }
+                // A false result stops here without touching tMaster, so the previous api link
+                // stays in place.
+                if (result == false)
+                {
+                    eDict[T.cv] = T.dn;
+                    return;
+                }
+                else if (result == true)
+                {     //Can also return null, which means unknown
+                    tLogin = login;
+                }
+            }
+            //The api credentials are valid...
+            if (login == tMaster && api != null) return;          //Nothing has changed, so there's nothing to do
+            if (username != tSettings)
+            {
+                // Only a switch between two non-empty usernames clears the bound device; the first
+                // username ever set does not.
+                if (tSettings != String.Empty) onDevices();       //The current list of devices is invalid...
+                tSettings = username;
+            }
+            tMaster = login;
+            // Linking runs off the configuration thread; the username is passed as apiKey and the
+            // password as applicationKey.
+            ThreadPool.QueueUserWorkItem(o => onAPI(username, password));
+        }
+
+        /// <summary>
+        /// Unbinds the current station, then replays every known station through onDevice so the
+        /// new choice can bind at once without waiting for the next update.
+        /// </summary>
+        private void onStation(string station)
+        {
+            onConsole?.Invoke(T.dp + station);
+            SOLNOTEC.BaseClass.SOLNOTECWeatherDevice device = _baseDevice();
+            lock (device)
+            {
+                tStation = station;
+                tDevice = String.Empty;
+                device.isAvailable = false;
+            }
+            foreach (SOLNOTEC.Devices.AmbientStation ambientStation in getStations()) onDevice(ambientStation);   //Make sure that only the primary sensor reports when invalid/missing
+            // When a station bound during the replay, onDevice already pushed an update, so a
+            // second one is needed only when nothing matched.
+            if (tDevice == String.Empty) sdkDevice.update();    //We do not need to update onDevice has will be called if required
+        }
+
+        /// <summary>
+        /// Marks the device unavailable and unbound until the api reports stations for the new
+        /// account.
+        /// </summary>
+        private void onDevices()
+        {   //The credentials have changed and the current devices are now invalid until the API reports updates
+            onConsole?.Invoke(T.dq);
+            SOLNOTEC.BaseClass.SOLNOTECWeatherDevice device = _baseDevice();
+            lock (device)
+            {
+                tDevice = String.Empty;
+                device.isAvailable = false;
+            }
+            sdkDevice.update();
+        }
+
+        /// <summary>
+        /// Adds a hint listing the account's station names when a station is configured but none is
+        /// bound. Example: stations "Front" and "Back" give the list "Front, Back" under the
+        /// station key.
+        /// </summary>
+        private void onDevices(string station)
+        {
+            onConsole?.Invoke(T.dr + station);
+            List<SOLNOTEC.Devices.AmbientStation> stations = getStations();
+            if (station == String.Empty || tDevice != String.Empty || stations.Count == 0) return;
+            eDict[T.cy] = T.ds + station + T.ea + String.Join(T.dt, stations.Select(ambientStation => ambientStation.Name));
+        }
+
+        /// <summary>
+        /// Copies the field to a local first, so a Dispose that nulls api between the check and the
+        /// use cannot cause a null dereference; it returns an empty list when no client exists.
+        /// </summary>
+        private List<SOLNOTEC.Devices.AmbientStation> getStations()
+        {
+            onConsole?.Invoke(T.du);
+            SOLNOTEC.Devices.SOLNOTECAmbientWeather settings = api;
+            return settings == null ? new List<SOLNOTEC.Devices.AmbientStation>() : settings.stations;
+        }
+
+        private void onAPI(string ApiKey, string ApplicationKey)
+        {
+            onConsole?.Invoke(T.dv);
+            try
+            {
+                SOLNOTEC.Devices.SOLNOTECAmbientWeather hAPI;
+                lock (apiSyncRoot)
+                {
+                    // Checked under the same lock Dispose uses, so no client is created or
+                    // relinked after disposal.
+                    if(isDisposed) return;
+                    // The client is created once and afterwards only has its keys updated, which
+                    // keeps the add and update callbacks wired to onDevice.
+                    if (api == null)
+                    {
+                        SOLNOTEC.Devices.SOLNOTECAmbientWeather iAPI = new SOLNOTEC.Devices.SOLNOTECAmbientWeather();
+                        iAPI.apiUrl = baseUrl;
+                        iAPI.socketUrl = socketUrl;
+                        iAPI.onException = onException;
+                        iAPI.onError = onAPIError;
+                        iAPI.onInvalidToken = onAPIInvalidToken;
+                        iAPI.onAdd = onDevice;
+                        iAPI.onUpdate = onDevice;
+                        iAPI.setConsole(isTesting ? toConsole : null);
+                        api = iAPI;
+                    }
+                    hAPI = api;
+                    hAPI.apiKey = ApiKey;
+                    hAPI.applicationKey = ApplicationKey;
+                }
+                // Link runs outside the lock so a slow connection does not block Dispose.
+                hAPI.Link();
+            }
+            catch (Exception e)
+            {
+                onException(T.dv, e);
+            }
+        }
+
+        /// <summary>
+        /// Lock order is base device and then station; other code that locks both needs the same
+        /// order to avoid deadlock.
+        /// </summary>
+        private void onDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice device)
+        {
+            onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.dw, SOLNOTEC.SDK.AmbientWeather.T.r_, device));
+            SOLNOTEC.Devices.AmbientStation station = device as SOLNOTEC.Devices.AmbientStation;
+            if (station == null || isDisposed) return;
+            SOLNOTEC.BaseClass.SOLNOTECWeatherDevice bd = _baseDevice();
+            lock (bd)
+            {
+                // The first station to arrive while unbound binds itself if it matches tStation by
+                // name or ID, ignoring case, or if tStation is empty. Example: with tStation
+                // "Backyard", "Front" is rejected and "Backyard" binds its ID.
+                if (tDevice == String.Empty)
+                {
+                    string name = tStation;
+                    if (name != String.Empty && !name.Equals(station.Name, StringComparison.OrdinalIgnoreCase) && !name.Equals(station.ID, StringComparison.OrdinalIgnoreCase))
+                    {
+                        onConsole?.Invoke(T.dx + station.Name + T.dy + station.ID + T.dz + name);
+                        return;
+                    }
+                    tDevice = station.ID;
+                }
+                // After binding, updates from any other station ID are ignored.
+                if (!station.ID.Equals(tDevice, StringComparison.OrdinalIgnoreCase)) return;
+                lock (station)
+                {
+                    bd.SerialNumber = station.SerialNumber;
+                    bd.MAC = station.MAC;
+                    bd.isAvailable = station.isAvailable;
+                    bd.updated = station.updated;
+                    bd.hasElevation = station.hasElevation;
+                    bd.elevation = station.elevation;
+                    bd.hasSolarRadiation = station.hasSolarRadiation;
+                    bd.isStationPressure = station.isStationPressure;
+                    bd.temperature = station.temperature;
+                    bd.humidity = station.humidity;
+                    bd.pressure = station.pressure;
+                    bd.windSpeed = station.windSpeed;
+                    bd.windGust = station.windGust;
+                    bd.windDirection = station.windDirection;
+                    bd.isRaining = station.isRaining;
+                    bd.rainRate = station.rainRate;
+                    bd.rainToday = station.rainToday;
+                    bd.uv = station.uv;
+                    bd.solarRadiation = station.solarRadiation;
+                    bd.lightningDistance = station.lightningDistance;
+                    bd.lightningCount = station.lightningCount;
+                    bd.lightningTime = station.lightningTime;
+                    // Sensors are matched by Number; a reported sensor with no counterpart on the
+                    // device is skipped, and device sensors that are not reported keep their
+                    // previous values.
+                    foreach (SOLNOTEC.BaseClass.SOLNOTECWeatherSensor sensor in station.sensors)
+                    {
+                        SOLNOTEC.BaseClass.SOLNOTECWeatherSensor localSensor = bd.sensors.FirstOrDefault(panelSensor => panelSensor.Number == sensor.Number);
+                        if (localSensor == null) continue;
+                        localSensor.isPresent = sensor.isPresent;
+                        localSensor.temperature = sensor.temperature;
+                        localSensor.humidity = sensor.humidity;
+                        localSensor.value = sensor.value;
+                        localSensor.isWet = sensor.isWet;
+                    }
+                }
+            }
+            sdkDevice.update();
+        }
+
+        private void onAPIError(string response)
+        {
+            onConsole?.Invoke(T.y_ + response);
+        }
+
+        /// <summary>
+        /// Clearing both cached logins makes the next onValues run checkLogin again and queue
+        /// onAPI, since login no longer equals tMaster.
+        /// </summary>
+        private void onAPIInvalidToken()
+        {
+            tLogin = String.Empty;
+            tMaster = String.Empty;
+        }
+    }
+
+    /// <summary>
+    /// Holds the string constants for log messages, attribute keys, error texts and default
+    /// endpoints; the log texts build on r_.
+    /// </summary>
+    internal sealed class T
+    {
+        public const string q_ = "SOLNOTEC/SDK/AmbientWeather/Extension";
+        public const string r_ = "Ambient Weather";
+        public const string y_ = "onApiError: ";
+        public const string g_ = "API:Url";
+        public const string h_ = "API:SocketUrl";
+        /// <summary>
+        /// Default endpoints used as field initializers and as the getParameter fallbacks in the
+        /// constructor.
+        /// </summary>
+        public const string cc = "https://api.ambientweather.net/v1";
+        public const string cd = "wss://rt2.ambientweather.net/socket.io/?api=1&applicationKey={1}";
+        public const string ce = r_ + ".Dispose";
+        public const string cf = r_ + ".debuggingChanged(" + q_ + ",{1})";
+        public const string cg = r_ + ".ctor({0},{1})";
+        public const string ch = r_ + ".ctor";
+        public const string cn = "https://ambientweather.net/dashboard";
+        public const string co = "Configure:ApplicationKey";
+        public const string cp = "Ambient";
+        public const string cq = "Weather";
+        public const string cu = r_ + ".eAttributes()";
+        public const string cv = "Username";
+        public const string cw = "Password";
+        public const string cx = "LoginCheck";
+        public const string cy = "Station";
+        public const string cz = "Timeout";
+        public const string da = "Configure:Login";
+        public const string db = "";
+        public const string dc = "Login";
+        public const string de = "Remember";
+        public const string dg = r_ + ".ApplyConfigurationItems(" + q_ + ".T.r_,{1},{2})";
+        public const string dh = r_ + ".ApplyConfigurationItems(" + q_ + ".T.r_), DataDrivenSet Count = {1}";
+        public const string di = "Configuration:Page1";
+        public const string dj = r_ + ".ApplyConfigurationItems";
+        public const string dk = r_ + ".onValues(),{1}";
+        public const string dl = "Required";
+        /// <summary>
+        /// Separator that joins username and password into the single login value used for
+        /// comparison.
+        /// </summary>
+        public const string dm = ":";
+        public const string dn = "Invalid Authentication, unable to connect";
+        public const string dp = r_ + ".onStation(), station:";
+        public const string dq = r_ + ".onDevices()";
+        public const string dr = r_ + ".onDevices(), station:";
+        public const string ds = "Available stations for account ";
+        public const string ea = ": ";
+        public const string dt = ", ";
+        public const string du = r_ + ".getStations()";
+        public const string dv = r_ + ".onToken()";
+        public const string dw = r_ + ".onDevice(" + q_ + ".T.r_,{1}";
+        public const string dx = "Sensor device '";
+        public const string dy = "' does not match Station device Name '";
+        public const string dz = "' or Station device serial Number '";
+        public const string ai = "SOLNOTEC.Extension.AmbientWeather";
+    }
+}
