@@ -681,7 +681,7 @@ namespace SOLNOTEC.Devices
             var added = false;
             lock (stations_lock_)
             {
-                station = stations_.FirstOrDefault(s => s.macAddress == macAddress);    //missing stations are created here, so stations added later appear too
+                station = stations_.FirstOrDefault(s => s.MAC == macAddress);    //missing stations are created here, so stations added later appear too
                 if (station == null)
                 {
                     station = new AmbientStation(macAddress);
@@ -700,8 +700,8 @@ namespace SOLNOTEC.Devices
                 // The text form before and after is compared to decide whether anything changed; a
                 // change that leaves ToString the same raises no onUpdate.
                 text = station.ToString();                                              //previous state
-                station.cpInformation(AmbientJson.obj(info?[AmbientKeys.info]));        //names and device mode
-                if (data != null) { station.cpData(data); }                             //weather readings
+                station.UpdateLocation(AmbientJson.obj(info?[AmbientKeys.info]));        //names and device mode
+                if (data != null) { station.UpdateData(data); }                             //weather readings
             }
 
             try
@@ -748,7 +748,7 @@ namespace SOLNOTEC.Devices
                     {
                         // With cOfflineMinutes at 15, a last packet 14.8 minutes ago leaves the
                         // station available, and one 15.3 minutes ago marks it unavailable.
-                        if ((now - station.lastData).TotalMinutes >= cOfflineMinutes)
+                        if ((now - station.lastObservation).TotalMinutes >= cOfflineMinutes)
                         {
                             station.isAvailable = false;
                             changed = true;
@@ -757,9 +757,9 @@ namespace SOLNOTEC.Devices
 
                     if (station.isRaining)
                     {
-                        // Rain is cleared once cRainQuiet minutes have passed since lastRain; a
+                        // Rain is cleared once cRainQuiet minutes have passed since lastRainTime; a
                         // check 10.3 minutes after the last rain clears it.
-                        if ((now - station.lastRain).TotalMinutes >= cRainQuiet)
+                        if ((now - station.lastRainTime).TotalMinutes >= cRainQuiet)
                         {
                             station.isRaining = false;
                             changed = true;

@@ -443,12 +443,12 @@ namespace SOLNOTEC.SDK.AmbientWeather
                     bd.lightningDistance = station.lightningDistance;
                     bd.lightningCount = station.lightningCount;
                     bd.lightningTime = station.lightningTime;
-                    // Sensors are matched by Number; a reported sensor with no counterpart on the
+                    // Sensors are matched by id; a reported sensor with no counterpart on the
                     // device is skipped, and device sensors that are not reported keep their
                     // previous values.
                     foreach (SOLNOTEC.BaseClass.SOLNOTECWeatherSensor sensor in station.sensors)
                     {
-                        SOLNOTEC.BaseClass.SOLNOTECWeatherSensor localSensor = bd.sensors.FirstOrDefault(panelSensor => panelSensor.Number == sensor.Number);
+                        SOLNOTEC.BaseClass.SOLNOTECWeatherSensor localSensor = bd.sensors.FirstOrDefault(panelSensor => panelSensor.id == sensor.id);
                         if (localSensor == null) continue;
                         localSensor.isPresent = sensor.isPresent;
                         localSensor.temperature = sensor.temperature;
