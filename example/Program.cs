@@ -1,6 +1,7 @@
 /*
  * The start: does the host's part for the Ambient Weather extension and no more. It creates the
- * stand-in host's args and resources and the extension, prints each update the extension hands
+ * stand-in host's args and resources and the extension, asks the control system's version and
+ * makes an interlocking list as a driver would, prints each update the extension hands
  * the host, and hands each line typed as NAME=VALUE (Username, Password, Station) to the apply
  * handler the extension gave the host, printing the errors that come back. When the input ends
  * the extension is disposed.
@@ -19,6 +20,12 @@ resources.onDeviceUpdate = (name, values) => Console.WriteLine("update '" + name
     string.Join(" ", values.Select(v => v.Key + "=" + Convert.ToString(v.Value is double d ? Math.Round(d, 2) : v.Value, CultureInfo.InvariantCulture))));
 
 SOLNOTEC.SDK.AmbientWeather.Extension driver = new SOLNOTEC.SDK.AmbientWeather.Extension(new DriverControllerCreationArgs(), resources);
+Console.WriteLine("control system version '" + SOLNOTEC.License.SOLNOTECHomeVersion.version() + "', at least 2.8: " + SOLNOTEC.License.SOLNOTECHomeVersion.atLeast(2, 8));
+SOLNOTEC.SDK.Device.CPLLCSDKDeviceListInterlock modes = new SOLNOTEC.SDK.Device.CPLLCSDKDeviceListInterlock(driver,
+    new SOLNOTEC.BaseClass.SOLNOTECListButtonsDevice() { Name = "Modes", coverType = "buttons" }, "Mode", 3);
+modes.setMode("Heat");
+modes.setMode("Cool");
+Console.WriteLine("interlocking list current: " + modes.Current);
 Console.WriteLine("settings: " + string.Join(", ", resources.attributes) + " - type NAME=VALUE, end the input to stop");
 
 string line;

@@ -16,6 +16,17 @@ using Xunit;
 [CollectionDefinition("server")]
 public class ServerCollection { }
 
+public static class Poll
+{
+    public static void Until(Func<bool> condition, int seconds = 10)
+    {
+        for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(100))
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+        }
+    }
+}
+
 // The replacement Ambient Weather server, started on a free port of 127.0.0.1.
 public sealed class AmbientServer : IDisposable
 {

@@ -28,14 +28,6 @@ public class LiveLinkTests
 
     bool traced(string text) { lock (console_) { return console_.Any(l => l.Contains(text)); } }
 
-    static void until(Func<bool> condition, int seconds = 10)
-    {
-        for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(100))
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-        }
-    }
-
     [Theory]
     [InlineData("{\"applicationKeys\": [], \"apiKeys\": {}}", "live link refused - 401")]
     [InlineData("{\"applicationKeys\": [\"demo-application-key\"], \"apiKeys\": {}}", "did not accept the API key")]
@@ -44,7 +36,7 @@ public class LiveLinkTests
         using AmbientServer server = new AmbientServer(), refusing = new AmbientServer(refusingAccounts);
         using SOLNOTECAmbientWeather api = link(server.Url, refusing.Url);
 
-        until(() => { lock (errors_) { return errors_.Any(e => e.Contains(error)); } });
+        Poll.Until(() => { lock (errors_) { return errors_.Any(e => e.Contains(error)); } });
         Assert.All(api.stations, s => Assert.False(s.isAvailable));
         Assert.Contains(false, availability_);
         Thread.Sleep(1000);
@@ -57,11 +49,11 @@ public class LiveLinkTests
         AmbientServer server = new AmbientServer();
         int port = server.Port;
         using SOLNOTECAmbientWeather api = link(server.Url, server.Url);
-        until(() => api.isPushing);
+        Poll.Until(() => api.isPushing);
 
         server.Dispose();
-        until(() => traced("next attempt in 15s"));
+        Poll.Until(() => traced("next attempt in 15s"));
         using AmbientServer again = new AmbientServer(null, port);
-        until(() => api.isPushing, 25);
+        Poll.Until(() => api.isPushing, 25);
     }
 }

@@ -360,7 +360,7 @@ namespace SOLNOTEC.License
             // The patterns are tried in order, so a triple after the build marker wins over an
             // unrelated number elsewhere in the text; the lazy .+? takes the first
             // whitespace-preceded triple after the marker.
-            foreach (String pattern in new string[] { @"BUILD FOR .+?\s(\d+)\.(\d+)\.(\d+)", @"(\d+)\.(\d+)\.(\d+)" })
+            foreach (String pattern in new string[] { @"BUILD FOR .+?\s((\d+)\.(\d+)\.\d+)", @"((\d+)\.(\d+)\.\d+)" })
             {
                 // The lookahead requires the third number to end at a non-digit or at the end of
                 // the text, and a null response is searched as empty.

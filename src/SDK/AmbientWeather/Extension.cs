@@ -493,7 +493,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// constructor.
         /// </summary>
         public const string cc = "https://api.ambientweather.net/v1";
-        public const string cd = "wss://rt2.ambientweather.net/socket.io/?api=1&applicationKey={1}";
+        public const string cd = "https://rt2.ambientweather.net/";
         public const string ce = r_ + ".Dispose";
         public const string cf = r_ + ".debuggingChanged(" + q_ + ",{1})";
         public const string cg = r_ + ".ctor({0},{1})";
