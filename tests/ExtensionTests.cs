@@ -75,13 +75,10 @@ public class ExtensionTests
         using Host host = new Host(server);
         host.Apply(login());
         host.Apply(("Station", "00:0E:C6:99:99:99"));
-        Thread.Sleep(2500);
 
+        host.ReportUntil(server, "macAddress=00:0E:C6:99:99:99&apiKey=" + AmbientServer.ApiKey + "&tempf=55&windspeedmph=5",
+            u => available(u) && Math.Abs((double)u["windSpeed"] - 2.24) < 0.01);
         int mark = host.Count;
-        server.Report("macAddress=00:0E:C6:99:99:99&apiKey=" + AmbientServer.ApiKey + "&tempf=55&windspeedmph=5");
-        Assert.Equal(2.24, (double)host.WaitFor(mark, available)["windSpeed"], 2);
-
-        mark = host.Count;
         server.Report("macAddress=00:0E:C6:99:99:99&tempf=57");
         host.WaitFor(mark, u => (double)u["temperature"] == 57);
     }
@@ -95,16 +92,12 @@ public class ExtensionTests
         silent.Apply(("Station", "00:0E:C6:99:99:01"));
         rainy.Apply(login());
         rainy.Apply(("Station", "00:0E:C6:99:99:02"));
-        Thread.Sleep(2500);
-
         int silentMark = silent.Count, rainyMark = rainy.Count;
         string account = "&apiKey=" + AmbientServer.ApiKey;
-        server.Report("macAddress=00:0E:C6:99:99:01&tempf=40&dateutc=" + msAgo(14.8) + account);
-        server.Report("macAddress=00:0E:C6:99:99:02&hourlyrainin=0.2&dateutc=" + msAgo(9.8) + account);
-        silent.WaitFor(silentMark, available);
-        rainy.WaitFor(rainyMark, u => (bool)u["isRaining"]);
+        silent.ReportUntil(server, "macAddress=00:0E:C6:99:99:01&tempf=40&dateutc=" + msAgo(14.8) + account, available);
+        rainy.ReportUntil(server, "macAddress=00:0E:C6:99:99:02&hourlyrainin=0.2&dateutc=" + msAgo(9.8) + account, u => (bool)u["isRaining"]);
 
-        silent.WaitFor(silentMark, u => !available(u), 45);
+        silent.WaitFor(silentMark, u => !available(u) && (double)u["temperature"] == 40, 45);
         rainy.WaitFor(rainyMark, u => available(u) && !(bool)u["isRaining"], 45);
     }
 
@@ -114,8 +107,7 @@ public class ExtensionTests
         using AmbientServer server = new AmbientServer();
         Host host = new Host(server);
         host.Apply(login());
-        host.WaitFor(0, available);
-        Thread.Sleep(1000);
+        host.ReportUntil(server, "macAddress=00:0E:C6:20:0F:01&tempf=31", u => (double)u["temperature"] == 31);
 
         host.Dispose();
         int mark = host.Count;

@@ -104,5 +104,12 @@ public sealed class Host : IDisposable
         }
     }
 
+    // reports until an update matches, since the live link subscribes a moment after the apply
+    public void ReportUntil(AmbientServer server, string query, Func<IDictionary<string, object>, bool> match)
+    {
+        int mark = Count;
+        Poll.Until(() => { server.Report(query); Thread.Sleep(500); lock (Updates) { return Updates.Skip(mark).Any(match); } }, 20);
+    }
+
     public void Dispose() => Driver.Dispose();
 }
