@@ -42,7 +42,8 @@ public sealed class AmbientServer : IDisposable
         if (accountsJson != null) { accounts = Path.GetTempFileName(); File.WriteAllText(accounts, accountsJson); }
         process_ = Process.Start(new ProcessStartInfo("node", new[] { Path.Combine(Root, "stubs", "ambient-weather", "server.js"), accounts, port.ToString() })
         {
-            RedirectStandardOutput = true
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
         });
         Port = new Uri(process_.StandardOutput.ReadLine().Split(' ').Last()).Port;
     }
@@ -55,7 +56,7 @@ public sealed class AmbientServer : IDisposable
 
     public void Dispose()
     {
-        process_.Kill();
+        if (!process_.HasExited) { process_.Kill(); }
         process_.WaitForExit();
     }
 

@@ -46,7 +46,7 @@ public class LiveLinkTests
     [Fact]
     public void ClosedLinkReopens()
     {
-        AmbientServer server = new AmbientServer();
+        using AmbientServer server = new AmbientServer();
         int port = server.Port;
         using SOLNOTECAmbientWeather api = link(server.Url, server.Url);
         Poll.Until(() => api.isPushing);
