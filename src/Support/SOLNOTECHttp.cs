@@ -8,6 +8,7 @@
  */
 using System;
 using System.Net.Http;
+using System.Threading.Tasks;
 
 namespace SOLNOTEC.Support
 {
@@ -71,8 +72,10 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception ex)
                 {
+                    // refused, unreachable or timed out is no answer; anything else is also reported
                     reason_ = name_ + ": " + ex.GetBaseException().Message;
                     onConsole?.Invoke("SOLNOTEC.Support.SOLNOTECHttp.getString - no answer - " + reason_);
+                    if (!(ex is HttpRequestException || ex is TaskCanceledException)) { onException?.Invoke("SOLNOTEC.Support.SOLNOTECHttp.getString " + path, ex); }
                 }
             }
             return null;
