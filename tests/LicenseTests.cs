@@ -15,23 +15,26 @@ public class DebugSwitchAndListTests
         string flag = Path.Combine(SOLNOTECLicenseFiles.driverLicenseRoot, "SOLNOTEC.Extension.AmbientWeather");
         StringWriter output = new StringWriter();
         TextWriter console = System.Console.Out;
-        System.Console.SetOut(TextWriter.Synchronized(output));
+        TextWriter writer = TextWriter.Synchronized(output);
+        string text() { lock (writer) { return output.ToString(); } }      // the writer's methods lock on it
+        System.Console.SetOut(writer);
         try
         {
+            File.Delete(flag);
             using AmbientServer server = new AmbientServer();
             using Host host = new Host(server);
             Assert.False(host.Driver.isTesting);
 
             File.WriteAllText(flag, string.Empty);
-            Poll.Until(() => output.ToString().Contains("Ambient Weather.debuggingChanged(SOLNOTEC/SDK/AmbientWeather/Extension,True)"));
-            Assert.Contains("Ambient Weather 1.0.0.0 - ON", output.ToString());
+            Poll.Until(() => text().Contains("Ambient Weather.debuggingChanged(SOLNOTEC/SDK/AmbientWeather/Extension,True)"));
+            Assert.Contains("Ambient Weather 1.0.0.0 - ON", text());
             host.Apply(("Station", "first"));
-            Assert.Contains("onStation(), station:first", output.ToString());
+            Assert.Contains("onStation(), station:first", text());
 
             File.Delete(flag);
-            Poll.Until(() => output.ToString().Contains("Ambient Weather 1.0.0.0 - OFF"));
+            Poll.Until(() => text().Contains("Ambient Weather 1.0.0.0 - OFF"));
             host.Apply(("Station", "second"));
-            Assert.DoesNotContain("station:second", output.ToString());
+            Assert.DoesNotContain("station:second", text());
         }
         finally
         {
