@@ -91,25 +91,24 @@ public sealed class Host : IDisposable
 
     public int Count { get { lock (Updates) { return Updates.Count; } } }
 
+    IDictionary<string, object> find(int from, Func<IDictionary<string, object>, bool> match)
+    {
+        lock (Updates) { return Updates.Skip(from).FirstOrDefault(match); }
+    }
+
     // the first update from index from on that matches, or a failure after the given seconds
     public IDictionary<string, object> WaitFor(int from, Func<IDictionary<string, object>, bool> match, int seconds = 10)
     {
-        for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(100))
-        {
-            lock (Updates)
-            {
-                IDictionary<string, object> found = Updates.Skip(from).FirstOrDefault(match);
-                if (found != null) { return found; }
-            }
-            if (DateTime.UtcNow > end) { throw new TimeoutException("no matching update"); }
-        }
+        IDictionary<string, object> found = null;
+        Poll.Until(() => (found = find(from, match)) != null, seconds);
+        return found;
     }
 
     // reports until an update matches, since the live link subscribes a moment after the apply
     public void ReportUntil(AmbientServer server, string query, Func<IDictionary<string, object>, bool> match)
     {
         int mark = Count;
-        Poll.Until(() => { server.Report(query); Thread.Sleep(500); lock (Updates) { return Updates.Skip(mark).Any(match); } }, 20);
+        Poll.Until(() => { server.Report(query); Thread.Sleep(500); return find(mark, match) != null; }, 20);
     }
 
     public void Dispose() => Driver.Dispose();
