@@ -28,7 +28,7 @@ namespace SOLNOTEC.SDK.Host
         private readonly CPLLCSDKDataDrivenSet set_ = new CPLLCSDKDataDrivenSet();
         private readonly SOLNOTECDebugSwitch debug_;            //turns the trace on and off
         private Dictionary<string, string> eDict_ = new Dictionary<string, string>();
-        private SOLNOTEC.SDK.Device.CPLLCSDKDeviceWeather wrapper_ = null;  //the device as the host shows it
+        private CPLLCSDKDeviceWeather wrapper_ = null;  //the device as the host shows it
         private bool ownsWrapper_ = false;                      //true = disposed with the extension
 
         public SOLNOTECBaseDevice Device { get { return device_; } }
@@ -58,7 +58,7 @@ namespace SOLNOTEC.SDK.Host
         //-----------------------------------------------------------------------
         public void toConsole(string text)
         {
-            if (debug_?.isOn ?? false) { debug_.Log(text); }
+            if (isTesting) { debug_.Log(text); }
         }
 
         public void onException(string where, Exception ex)
@@ -90,7 +90,7 @@ namespace SOLNOTEC.SDK.Host
         //-----------------------------------------------------------------------
         // owned ... true = the wrapper is disposed with the extension
         //-----------------------------------------------------------------------
-        protected void useWrapper(SOLNOTEC.SDK.Device.CPLLCSDKDeviceWeather wrapper, bool owned)
+        protected void useWrapper(CPLLCSDKDeviceWeather wrapper, bool owned)
         {
             wrapper_ = wrapper;
             ownsWrapper_ = owned;
