@@ -300,7 +300,7 @@ namespace SOLNOTEC.Devices
 
                 // The HTTP call can block for seconds. If Dispose or another Link ran in the
                 // meantime, the generation has moved on and this answer is dropped.
-                if (!cpLinkGeneration(generation)) { return false; }
+                if (!cpLinkGeneration(generation)) { onEnd?.Invoke(); return false; }
 
                 if (answered)
                 {

@@ -68,13 +68,17 @@ namespace SOLNOTEC.Support
         public void Open()
         {
             onConsole?.Invoke("SOLNOTEC.Support.SOLNOTECSocketIO.Open");
-            client_.ConnectAsync().ContinueWith(task =>
+            lock (this)
             {
-                if (task.IsFaulted && !refused_)
+                if (released_) { return; }                      //disposed before it opened
+                client_.ConnectAsync().ContinueWith(task =>
                 {
-                    cpRaise("closed", () => onClosed?.Invoke(task.Exception.GetBaseException().Message));
-                }
-            });
+                    if (task.IsFaulted && !refused_)
+                    {
+                        cpRaise("closed", () => onClosed?.Invoke(task.Exception.GetBaseException().Message));
+                    }
+                });
+            }
         }
 
         //-----------------------------------------------------------------------
@@ -107,7 +111,7 @@ namespace SOLNOTEC.Support
         public void Dispose()
         {
             onConsole?.Invoke("SOLNOTEC.Support.SOLNOTECSocketIO.Dispose");
-            released_ = true;
+            lock (this) { released_ = true; }
             client_?.Dispose();
         }
     }
