@@ -30,8 +30,8 @@ namespace SOLNOTEC.SDK.AmbientWeather
         private volatile bool isDisposed = false;
         private readonly object apiSyncRoot = new object();
 
-        private string baseUrl = SOLNOTEC.SDK.AmbientWeather.T.cc;
-        private string socketUrl = SOLNOTEC.SDK.AmbientWeather.T.cd;
+        private string baseUrl = ExtensionText.apiUrl;
+        private string socketUrl = ExtensionText.socketUrl;
         /// <summary>
         /// Station name or ID the installer asked for; empty accepts whichever station reports
         /// first.
@@ -63,16 +63,16 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// establishAttributes, which receives ApplyConfigurationItems, and Link comes last.
         /// Failures are logged through onException and not rethrown, so the extension still loads.
         /// </summary>
-        public Extension(Crestron.DeviceDrivers.EntityModel.DriverControllerCreationArgs args, Crestron.DeviceDrivers.SDK.DriverImplementationResources resources) : base(args, resources, eAsDevice(), eAsSettings(), SOLNOTEC.SDK.AmbientWeather.T.r_)
+        public Extension(Crestron.DeviceDrivers.EntityModel.DriverControllerCreationArgs args, Crestron.DeviceDrivers.SDK.DriverImplementationResources resources) : base(args, resources, eAsDevice(), eAsSettings(), ExtensionText.driverName)
         {
             try
             {
-                onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.cg, SOLNOTEC.SDK.AmbientWeather.T.r_, isTesting));
-                SOLNOTEC.Support.FillIns fillIns = new SOLNOTEC.Support.FillIns(System.Reflection.Assembly.GetExecutingAssembly(), SOLNOTEC.SDK.AmbientWeather.T.ai);
+                onConsole?.Invoke(string.Format(ExtensionText.ctorLog, ExtensionText.driverName, isTesting));
+                SOLNOTEC.Support.FillIns fillIns = new SOLNOTEC.Support.FillIns(System.Reflection.Assembly.GetExecutingAssembly(), ExtensionText.fillInsName);
                 // Fill-in parameters can override both endpoints; the field defaults are passed
                 // again as the fallback argument.
-                baseUrl = fillIns.getParameter(SOLNOTEC.SDK.AmbientWeather.T.g_, SOLNOTEC.SDK.AmbientWeather.T.cc);
-                socketUrl = fillIns.getParameter(SOLNOTEC.SDK.AmbientWeather.T.h_, SOLNOTEC.SDK.AmbientWeather.T.cd);
+                baseUrl = fillIns.getParameter(ExtensionText.apiUrlKey, ExtensionText.apiUrl);
+                socketUrl = fillIns.getParameter(ExtensionText.socketUrlKey, ExtensionText.socketUrl);
                 sdkDevice = new SOLNOTEC.SDK.Device.CPLLCSDKDeviceWeather(this, _baseDevice());
                 sdkDevice.onConsole = toConsole;
                 sdkDevice.onException = onException;
@@ -84,7 +84,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
             }
             catch(Exception e)
             {
-                onException(SOLNOTEC.SDK.AmbientWeather.T.ch, e);
+                onException(ExtensionText.ctorWhere, e);
             }
         }
 
@@ -103,7 +103,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// </summary>
         public override void Dispose()
         {
-            onConsole?.Invoke(SOLNOTEC.SDK.AmbientWeather.T.ce);
+            onConsole?.Invoke(ExtensionText.disposeLog);
             SOLNOTEC.Devices.SOLNOTECAmbientWeather hAPI;
             lock (apiSyncRoot)
             {
@@ -118,7 +118,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
 
         public override void debuggingChanged(bool on)
         {
-            onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.cf, SOLNOTEC.SDK.AmbientWeather.T.r_, on));
+            onConsole?.Invoke(string.Format(ExtensionText.debuggingChangedLog, ExtensionText.driverName, on));
             api?.setConsole(on ? toConsole : null);
         }
 
@@ -131,8 +131,8 @@ namespace SOLNOTEC.SDK.AmbientWeather
         {
             return new SOLNOTEC.Devices.AmbientStation(String.Empty)
             {
-                Name = SOLNOTEC.SDK.AmbientWeather.T.r_,
-                URL = SOLNOTEC.SDK.AmbientWeather.T.cn,
+                Name = ExtensionText.driverName,
+                URL = ExtensionText.dashboardUrl,
                 isAvailable = false,
                 hasTemperature = true,
                 hasHumidity = true,
@@ -155,14 +155,14 @@ namespace SOLNOTEC.SDK.AmbientWeather
             return new SOLNOTEC.SDK.Host.CPLLCSDKDeviceSettings
             {
                 isExtension = true,
-                licenseKey = SOLNOTEC.SDK.AmbientWeather.T.co,
+                licenseKey = ExtensionText.co,
                 isDevice = true,
                 hasActions = true,
                 hasEvents = true,
-                ui = SOLNOTEC.SDK.AmbientWeather.T.cp,
-                uiTitle = SOLNOTEC.SDK.AmbientWeather.T.cp,
-                iconOpen = SOLNOTEC.SDK.AmbientWeather.T.cq,
-                iconClose = SOLNOTEC.SDK.AmbientWeather.T.cq,
+                ui = ExtensionText.ui,
+                uiTitle = ExtensionText.ui,
+                iconOpen = ExtensionText.icon,
+                iconClose = ExtensionText.icon,
                 promptScreen = true,
                 promptPin = true,
                 promptTileOnly = true,
@@ -186,10 +186,10 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// </summary>
         private void eAttributes()
         {
-            onConsole?.Invoke(SOLNOTEC.SDK.AmbientWeather.T.cu);
-            DataDrivenSet.addString(SOLNOTEC.SDK.AmbientWeather.T.cv, SOLNOTEC.SDK.AmbientWeather.T.cx, SOLNOTEC.SDK.AmbientWeather.T.cz, String.Empty, false, false);
-            DataDrivenSet.addString(SOLNOTEC.SDK.AmbientWeather.T.cw, SOLNOTEC.SDK.AmbientWeather.T.da, SOLNOTEC.SDK.AmbientWeather.T.db, String.Empty, false, false);
-            DataDrivenSet.addString(SOLNOTEC.SDK.AmbientWeather.T.cy, SOLNOTEC.SDK.AmbientWeather.T.dc, SOLNOTEC.SDK.AmbientWeather.T.de, String.Empty, false, false);
+            onConsole?.Invoke(ExtensionText.eAttributesLog);
+            DataDrivenSet.addString(ExtensionText.usernameKey, ExtensionText.usernameLabel, ExtensionText.usernameHelp, String.Empty, false, false);
+            DataDrivenSet.addString(ExtensionText.passwordKey, ExtensionText.passwordLabel, ExtensionText.passwordHelp, String.Empty, false, false);
+            DataDrivenSet.addString(ExtensionText.stationKey, ExtensionText.stationLabel, ExtensionText.stationHelp, String.Empty, false, false);
         }
 
         /// <summary>
@@ -200,9 +200,9 @@ namespace SOLNOTEC.SDK.AmbientWeather
         {
             try
             {
-                onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.dg, SOLNOTEC.SDK.AmbientWeather.T.r_, action, stepId));
-                // The step named by T.di is skipped entirely and reports no errors.
-                if (stepId == T.di) return null;
+                onConsole?.Invoke(string.Format(ExtensionText.applyLog, ExtensionText.driverName, action, stepId));
+                // That configuration page is skipped entirely and reports no errors.
+                if (stepId == ExtensionText.skippedStep) return null;
                 base.ApplyConfigurationItems(action, stepId, values);
                 // An empty eDict after the base call means no errors were recorded, and only then
                 // are the credentials processed.
@@ -215,12 +215,12 @@ namespace SOLNOTEC.SDK.AmbientWeather
                     sdkDevice.RetrieveAttributes();
                     onValues(isConfigure);
                     applyWrapper(false);
-                    onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.dh, SOLNOTEC.SDK.AmbientWeather.T.r_, eDict.Count));
+                    onConsole?.Invoke(string.Format(ExtensionText.appliedLog, ExtensionText.driverName, eDict.Count));
                 }
             }
             catch (Exception e)
             {
-                onException(SOLNOTEC.SDK.AmbientWeather.T.dj, e);
+                onException(ExtensionText.applyWhere, e);
             }
             return handleApplyConfigurationItemsReturn();
         }
@@ -231,10 +231,10 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// </summary>
         private void onValues(bool isConfigure)
         {
-            onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.dk, SOLNOTEC.SDK.AmbientWeather.T.r_, isConfigure));
-            string username = (DataDrivenSet.getString(T.cv) ?? "").Trim();
-            string password = (DataDrivenSet.getString(T.cw) ?? "").Trim();
-            string station = (DataDrivenSet.getString(T.cy) ?? "").Trim();
+            onConsole?.Invoke(string.Format(ExtensionText.onValuesLog, ExtensionText.driverName, isConfigure));
+            string username = (DataDrivenSet.getString(ExtensionText.usernameKey) ?? "").Trim();
+            string password = (DataDrivenSet.getString(ExtensionText.passwordKey) ?? "").Trim();
+            string station = (DataDrivenSet.getString(ExtensionText.stationKey) ?? "").Trim();
             // Runs before the credential checks so a new station choice rebinds even when the
             // credentials are missing.
             if (station != tStation) onStation(station);
@@ -243,12 +243,12 @@ namespace SOLNOTEC.SDK.AmbientWeather
             {
                 // Reports only one field: a missing username takes precedence over a missing
                 // password.
-                if (isConfigure) eDict[username == String.Empty ? T.cv : T.cw] = T.dl;
+                if (isConfigure) eDict[username == String.Empty ? ExtensionText.usernameKey : ExtensionText.passwordKey] = ExtensionText.requiredError;
                 return;
             }
             // Example: username "a" and password "b" give "a:b", which is compared against tLogin
             // and tMaster as a single value.
-            string login = username + T.dm + password;
+            string login = username + ExtensionText.loginSeparator + password;
             if (login != tLogin)
             {
                 // A separate short-lived client does the check, so the long-lived api client is
@@ -270,7 +270,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
                 // stays in place.
                 if (result == false)
                 {
-                    eDict[T.cv] = T.dn;
+                    eDict[ExtensionText.usernameKey] = ExtensionText.loginError;
                     return;
                 }
                 else if (result == true)
@@ -299,7 +299,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// </summary>
         private void onStation(string station)
         {
-            onConsole?.Invoke(T.dp + station);
+            onConsole?.Invoke(ExtensionText.onStationLog + station);
             SOLNOTEC.BaseClass.SOLNOTECWeatherDevice device = _baseDevice();
             lock (device)
             {
@@ -319,7 +319,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// </summary>
         private void onDevices()
         {   //The credentials have changed and the current devices are now invalid until the API reports updates
-            onConsole?.Invoke(T.dq);
+            onConsole?.Invoke(ExtensionText.onDevicesLog);
             SOLNOTEC.BaseClass.SOLNOTECWeatherDevice device = _baseDevice();
             lock (device)
             {
@@ -336,10 +336,10 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// </summary>
         private void onDevices(string station)
         {
-            onConsole?.Invoke(T.dr + station);
+            onConsole?.Invoke(ExtensionText.onDevicesStationLog + station);
             List<SOLNOTEC.Devices.AmbientStation> stations = getStations();
             if (station == String.Empty || tDevice != String.Empty || stations.Count == 0) return;
-            eDict[T.cy] = T.ds + station + T.ea + String.Join(T.dt, stations.Select(ambientStation => ambientStation.Name));
+            eDict[ExtensionText.stationKey] = ExtensionText.stationsHint + station + ExtensionText.hintSeparator + String.Join(ExtensionText.listSeparator, stations.Select(ambientStation => ambientStation.Name));
         }
 
         /// <summary>
@@ -348,14 +348,14 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// </summary>
         private List<SOLNOTEC.Devices.AmbientStation> getStations()
         {
-            onConsole?.Invoke(T.du);
+            onConsole?.Invoke(ExtensionText.getStationsLog);
             SOLNOTEC.Devices.SOLNOTECAmbientWeather settings = api;
             return settings == null ? new List<SOLNOTEC.Devices.AmbientStation>() : settings.stations;
         }
 
         private void onAPI(string ApiKey, string ApplicationKey)
         {
-            onConsole?.Invoke(T.dv);
+            onConsole?.Invoke(ExtensionText.onAPILog);
             try
             {
                 SOLNOTEC.Devices.SOLNOTECAmbientWeather hAPI;
@@ -388,7 +388,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
             }
             catch (Exception e)
             {
-                onException(T.dv, e);
+                onException(ExtensionText.onAPILog, e);
             }
         }
 
@@ -398,7 +398,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// </summary>
         private void onDevice(SOLNOTEC.BaseClass.SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke(string.Format(SOLNOTEC.SDK.AmbientWeather.T.dw, SOLNOTEC.SDK.AmbientWeather.T.r_, device));
+            onConsole?.Invoke(string.Format(ExtensionText.onDeviceLog, ExtensionText.driverName, device));
             SOLNOTEC.Devices.AmbientStation station = device as SOLNOTEC.Devices.AmbientStation;
             if (station == null || isDisposed) return;
             SOLNOTEC.BaseClass.SOLNOTECWeatherDevice bd = _baseDevice();
@@ -412,7 +412,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
                     string name = tStation;
                     if (name != String.Empty && !name.Equals(station.Name, StringComparison.OrdinalIgnoreCase) && !name.Equals(station.ID, StringComparison.OrdinalIgnoreCase))
                     {
-                        onConsole?.Invoke(T.dx + station.Name + T.dy + station.ID + T.dz + name);
+                        onConsole?.Invoke(ExtensionText.mismatchStart + station.Name + ExtensionText.mismatchName + station.ID + ExtensionText.mismatchID + name);
                         return;
                     }
                     tDevice = station.ID;
@@ -463,7 +463,7 @@ namespace SOLNOTEC.SDK.AmbientWeather
 
         private void onAPIError(string response)
         {
-            onConsole?.Invoke(T.y_ + response);
+            onConsole?.Invoke(ExtensionText.apiErrorLog + response);
         }
 
         /// <summary>
@@ -479,63 +479,63 @@ namespace SOLNOTEC.SDK.AmbientWeather
 
     /// <summary>
     /// Holds the string constants for log messages, attribute keys, error texts and default
-    /// endpoints; the log texts build on r_.
+    /// endpoints; the log texts build on driverName.
     /// </summary>
-    internal sealed class T
+    internal sealed class ExtensionText
     {
-        public const string q_ = "SOLNOTEC/SDK/AmbientWeather/Extension";
-        public const string r_ = "Ambient Weather";
-        public const string y_ = "onApiError: ";
-        public const string g_ = "API:Url";
-        public const string h_ = "API:SocketUrl";
+        public const string classPath = "SOLNOTEC/SDK/AmbientWeather/Extension";
+        public const string driverName = "Ambient Weather";
+        public const string apiErrorLog = "onApiError: ";
+        public const string apiUrlKey = "API:Url";
+        public const string socketUrlKey = "API:SocketUrl";
         /// <summary>
         /// Default endpoints used as field initializers and as the getParameter fallbacks in the
         /// constructor.
         /// </summary>
-        public const string cc = "https://api.ambientweather.net/v1";
-        public const string cd = "https://rt2.ambientweather.net/";
-        public const string ce = r_ + ".Dispose";
-        public const string cf = r_ + ".debuggingChanged(" + q_ + ",{1})";
-        public const string cg = r_ + ".ctor({0},{1})";
-        public const string ch = r_ + ".ctor";
-        public const string cn = "https://ambientweather.net/dashboard";
+        public const string apiUrl = "https://api.ambientweather.net/v1";
+        public const string socketUrl = "https://rt2.ambientweather.net/";
+        public const string disposeLog = driverName + ".Dispose";
+        public const string debuggingChangedLog = driverName + ".debuggingChanged(" + classPath + ",{1})";
+        public const string ctorLog = driverName + ".ctor({0},{1})";
+        public const string ctorWhere = driverName + ".ctor";
+        public const string dashboardUrl = "https://ambientweather.net/dashboard";
         public const string co = "Configure:ApplicationKey";
-        public const string cp = "Ambient";
-        public const string cq = "Weather";
-        public const string cu = r_ + ".eAttributes()";
-        public const string cv = "Username";
-        public const string cw = "Password";
-        public const string cx = "LoginCheck";
-        public const string cy = "Station";
-        public const string cz = "Timeout";
-        public const string da = "Configure:Login";
-        public const string db = "";
-        public const string dc = "Login";
-        public const string de = "Remember";
-        public const string dg = r_ + ".ApplyConfigurationItems(" + q_ + ".T.r_,{1},{2})";
-        public const string dh = r_ + ".ApplyConfigurationItems(" + q_ + ".T.r_), DataDrivenSet Count = {1}";
-        public const string di = "Configuration:Page1";
-        public const string dj = r_ + ".ApplyConfigurationItems";
-        public const string dk = r_ + ".onValues(),{1}";
-        public const string dl = "Required";
+        public const string ui = "Ambient";
+        public const string icon = "Weather";
+        public const string eAttributesLog = driverName + ".eAttributes()";
+        public const string usernameKey = "Username";
+        public const string passwordKey = "Password";
+        public const string usernameLabel = "LoginCheck";
+        public const string stationKey = "Station";
+        public const string usernameHelp = "Timeout";
+        public const string passwordLabel = "Configure:Login";
+        public const string passwordHelp = "";
+        public const string stationLabel = "Login";
+        public const string stationHelp = "Remember";
+        public const string applyLog = driverName + ".ApplyConfigurationItems(" + classPath + ".T.r_,{1},{2})";
+        public const string appliedLog = driverName + ".ApplyConfigurationItems(" + classPath + ".T.r_), DataDrivenSet Count = {1}";
+        public const string skippedStep = "Configuration:Page1";
+        public const string applyWhere = driverName + ".ApplyConfigurationItems";
+        public const string onValuesLog = driverName + ".onValues(),{1}";
+        public const string requiredError = "Required";
         /// <summary>
         /// Separator that joins username and password into the single login value used for
         /// comparison.
         /// </summary>
-        public const string dm = ":";
-        public const string dn = "Invalid Authentication, unable to connect";
-        public const string dp = r_ + ".onStation(), station:";
-        public const string dq = r_ + ".onDevices()";
-        public const string dr = r_ + ".onDevices(), station:";
-        public const string ds = "Available stations for account ";
-        public const string ea = ": ";
-        public const string dt = ", ";
-        public const string du = r_ + ".getStations()";
-        public const string dv = r_ + ".onToken()";
-        public const string dw = r_ + ".onDevice(" + q_ + ".T.r_,{1}";
-        public const string dx = "Sensor device '";
-        public const string dy = "' does not match Station device Name '";
-        public const string dz = "' or Station device serial Number '";
-        public const string ai = "SOLNOTEC.Extension.AmbientWeather";
+        public const string loginSeparator = ":";
+        public const string loginError = "Invalid Authentication, unable to connect";
+        public const string onStationLog = driverName + ".onStation(), station:";
+        public const string onDevicesLog = driverName + ".onDevices()";
+        public const string onDevicesStationLog = driverName + ".onDevices(), station:";
+        public const string stationsHint = "Available stations for account ";
+        public const string hintSeparator = ": ";
+        public const string listSeparator = ", ";
+        public const string getStationsLog = driverName + ".getStations()";
+        public const string onAPILog = driverName + ".onToken()";
+        public const string onDeviceLog = driverName + ".onDevice(" + classPath + ".T.r_,{1}";
+        public const string mismatchStart = "Sensor device '";
+        public const string mismatchName = "' does not match Station device Name '";
+        public const string mismatchID = "' or Station device serial Number '";
+        public const string fillInsName = "SOLNOTEC.Extension.AmbientWeather";
     }
 }
