@@ -4,7 +4,7 @@
  * onValues. onValues checks the credentials once per distinct login with a throwaway client, then
  * links the long-lived api client on a thread-pool thread. The api client's add and update
  * callbacks arrive in onDevice, which binds the first station matching the configured name or ID
- * and copies its readings onto the base device. tStation, tDevice, tLogin and tMaster carry that
+ * and copies its readings onto the base device. tStation, tDevice, tLogin and tLinked carry that
  * state between calls, and apiSyncRoot keeps Dispose and onAPI from racing over the api field.
  */
 using System;
@@ -46,12 +46,12 @@ namespace SOLNOTEC.SDK.AmbientWeather
         /// Username whose station list is current; a change to a different non-empty username
         /// invalidates the bound device.
         /// </summary>
-        private string tSettings = String.Empty;
+        private string tUsername = String.Empty;
         /// <summary>
         /// Login the api client was last linked with, so unchanged credentials do not relink; it is
         /// written from the configuration path and cleared from api callbacks.
         /// </summary>
-        private volatile string tMaster = String.Empty;
+        private volatile string tLinked = String.Empty;
         /// <summary>
         /// Last login that checkLogin confirmed as valid, which skips a repeat network check for
         /// the same credentials.
@@ -206,11 +206,11 @@ namespace SOLNOTEC.SDK.AmbientWeather
                 base.ApplyConfigurationItems(action, stepId, values);
                 // An empty eDict after the base call means no errors were recorded, and only then
                 // are the credentials processed.
-                bool isMaster = eDict.Count == 0;
+                bool noErrors = eDict.Count == 0;
                 // PropertyValueChanged marks an interactive edit; only then are missing fields and
                 // station hints reported back into eDict.
                 bool isConfigure = action == Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction.PropertyValueChanged;
-                if (isMaster)
+                if (noErrors)
                 {      //The values are available during initialization, the first time this method is called and we can read them directly from DataDrivenSet
                     sdkDevice.RetrieveAttributes();
                     onValues(isConfigure);
@@ -247,26 +247,26 @@ namespace SOLNOTEC.SDK.AmbientWeather
                 return;
             }
             // Example: username "a" and password "b" give "a:b", which is compared against tLogin
-            // and tMaster as a single value.
+            // and tLinked as a single value.
             string login = username + ExtensionText.loginSeparator + password;
             if (login != tLogin)
             {
                 // A separate short-lived client does the check, so the long-lived api client is
                 // neither replaced nor relinked by a failed attempt.
-                SOLNOTEC.Devices.SOLNOTECAmbientWeather settings = new SOLNOTEC.Devices.SOLNOTECAmbientWeather();
-                settings.apiUrl = baseUrl;
-                settings.onException = onException;
-                settings.setConsole(isTesting ? toConsole : null);
+                SOLNOTEC.Devices.SOLNOTECAmbientWeather check = new SOLNOTEC.Devices.SOLNOTECAmbientWeather();
+                check.apiUrl = baseUrl;
+                check.onException = onException;
+                check.setConsole(isTesting ? toConsole : null);
                 bool? result;
                 try
                 {
-                    result = settings.checkLogin(username, password);
+                    result = check.checkLogin(username, password);
                 }
                 finally
                 {
-                    settings.Dispose();
+                    check.Dispose();
                 }
-                // A false result stops here without touching tMaster, so the previous api link
+                // A false result stops here without touching tLinked, so the previous api link
                 // stays in place.
                 if (result == false)
                 {
@@ -279,15 +279,15 @@ namespace SOLNOTEC.SDK.AmbientWeather
                 }
             }
             //The api credentials are valid...
-            if (login == tMaster && api != null) return;          //Nothing has changed, so there's nothing to do
-            if (username != tSettings)
+            if (login == tLinked && api != null) return;          //Nothing has changed, so there's nothing to do
+            if (username != tUsername)
             {
                 // Only a switch between two non-empty usernames clears the bound device; the first
                 // username ever set does not.
-                if (tSettings != String.Empty) onDevices();       //The current list of devices is invalid...
-                tSettings = username;
+                if (tUsername != String.Empty) onDevices();       //The current list of devices is invalid...
+                tUsername = username;
             }
-            tMaster = login;
+            tLinked = login;
             // Linking runs off the configuration thread; the username is passed as apiKey and the
             // password as applicationKey.
             ThreadPool.QueueUserWorkItem(o => onAPI(username, password));
@@ -349,8 +349,8 @@ namespace SOLNOTEC.SDK.AmbientWeather
         private List<SOLNOTEC.Devices.AmbientStation> getStations()
         {
             onConsole?.Invoke(ExtensionText.getStationsLog);
-            SOLNOTEC.Devices.SOLNOTECAmbientWeather settings = api;
-            return settings == null ? new List<SOLNOTEC.Devices.AmbientStation>() : settings.stations;
+            SOLNOTEC.Devices.SOLNOTECAmbientWeather client = api;
+            return client == null ? new List<SOLNOTEC.Devices.AmbientStation>() : client.stations;
         }
 
         private void onAPI(string ApiKey, string ApplicationKey)
@@ -468,12 +468,12 @@ namespace SOLNOTEC.SDK.AmbientWeather
 
         /// <summary>
         /// Clearing both cached logins makes the next onValues run checkLogin again and queue
-        /// onAPI, since login no longer equals tMaster.
+        /// onAPI, since login no longer equals tLinked.
         /// </summary>
         private void onAPIInvalidToken()
         {
             tLogin = String.Empty;
-            tMaster = String.Empty;
+            tLinked = String.Empty;
         }
     }
 
