@@ -412,8 +412,7 @@ namespace SOLNOTEC.Devices
             cpDown(false);
             onError?.Invoke(reason);
 
-            var invalid = onInvalidToken;                                               //give the owner the chance to react
-            invalid?.Invoke();
+            onInvalidToken?.Invoke();                                                   //give the owner the chance to react
         }
 
         //-----------------------------------------------------------------------
@@ -579,11 +578,11 @@ namespace SOLNOTEC.Devices
 
             try
             {
-                if (name == AmbientKeys.authorization)                                  //subscribed to
+                if (name == AmbientKeys.subscribed)                                     //subscribed to
                 {
-                    var subscribed = message[AmbientKeys.subscribed] as JArray;
+                    var invalidKeys = message[AmbientKeys.invalidApiKeys] as JArray;
 
-                    if ((subscribed?.Select(AmbientJson.text)?.Where(v => (v != string.Empty)).ToList() ?? new List<string>()).Contains(apiKey))
+                    if ((invalidKeys?.Select(AmbientJson.text)?.Where(v => (v != string.Empty)).ToList() ?? new List<string>()).Contains(apiKey))
                     {
                         cpLinkRefused("Ambient Weather did not accept the API key for the live link");    //the server turned the api key down
                         return;
@@ -602,11 +601,11 @@ namespace SOLNOTEC.Devices
                 {
                     isOnline = true;
 
-                    var macAddress = AmbientJson.text(message[AmbientKeys.device]);     //the packet names its station
+                    var macAddress = AmbientJson.text(message[AmbientKeys.macAddress]);     //the packet names its station
                     if (macAddress == string.Empty) { return; }
 
                     var target = new JObject();                                         //cpDevice reads the mac address from here
-                    target.Add(AmbientKeys.device, macAddress);
+                    target.Add(AmbientKeys.macAddress, macAddress);
 
                     // The whole packet goes in as data, so a pushed reading updates the station
                     // just as the device list's lastData does, and a packet for an unknown mac
@@ -671,10 +670,10 @@ namespace SOLNOTEC.Devices
         //-----------------------------------------------------------------------
         private void cpDevice(JObject info, JObject data)
         {
-            onConsole?.Invoke(string.Format("SOLNOTEC.Devices.SOLNOTECAmbientWeather.cpDevice {0}", info?[AmbientKeys.device]));
+            onConsole?.Invoke(string.Format("SOLNOTEC.Devices.SOLNOTECAmbientWeather.cpDevice {0}", info?[AmbientKeys.macAddress]));
 
             // An entry without a mac address is ignored.
-            var macAddress = AmbientJson.text(info?[AmbientKeys.device]);
+            var macAddress = AmbientJson.text(info?[AmbientKeys.macAddress]);
             if (macAddress == string.Empty) { return; }
 
             AmbientStation station;
@@ -711,13 +710,11 @@ namespace SOLNOTEC.Devices
                 // up to the socket or the refresh.
                 if (added)
                 {
-                    var add = onAdd;
-                    add?.Invoke(station);
+                    onAdd?.Invoke(station);
                 }
                 else if (station.ToString() != text)
                 {
-                    var update = onUpdate;
-                    update?.Invoke(station);
+                    onUpdate?.Invoke(station);
                 }
             }
             catch (Exception ex)
@@ -774,8 +771,7 @@ namespace SOLNOTEC.Devices
 
                     try
                     {
-                        var update = onUpdate;
-                        update?.Invoke(station);
+                        onUpdate?.Invoke(station);
                     }
                     catch (Exception ex)
                     {
@@ -810,8 +806,7 @@ namespace SOLNOTEC.Devices
 
                 try
                 {
-                    var update = onUpdate;
-                    update?.Invoke(station);
+                    onUpdate?.Invoke(station);
                 }
                 catch (Exception ex)
                 {
