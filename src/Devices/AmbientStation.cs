@@ -74,12 +74,11 @@ namespace SOLNOTEC.Devices
                 // itself.
                 if (value.Value <= 0)
                     return null;
-                DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 // Values above 1e11 are read as milliseconds and smaller values as seconds. For
                 // example, 1700000000 is read as seconds and 1700000000000 as milliseconds.
                 return value.Value > 100000000000.0 ?
-                    epoch.AddMilliseconds(value.Value) :
-                    epoch.AddSeconds(value.Value);
+                    DateTime.UnixEpoch.AddMilliseconds(value.Value) :
+                    DateTime.UnixEpoch.AddSeconds(value.Value);
             }
             if (t != null && t.Type == JTokenType.Date)
                 return ((DateTime)t).ToUniversalTime();
@@ -225,7 +224,7 @@ namespace SOLNOTEC.Devices
             // is used instead.
             DateTime observed = AmbientJson.number(data["date"]) is double dateValue ?
                 // UTC millisecond timestamp
-                new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(dateValue) :
+                DateTime.UnixEpoch.AddMilliseconds(dateValue) :
                 DateTime.UtcNow;
             // A time in the future is clamped to now, so a clock that runs ahead cannot block
             // every later observation.
@@ -240,7 +239,7 @@ namespace SOLNOTEC.Devices
             updated = observed.ToLocalTime();
             // The station counts as available only if the observation is less than 15 minutes old;
             // for example, a 20-minute-old reading is applied but sets isAvailable to false.
-            isAvailable = (DateTime.UtcNow - observed).TotalMinutes < 15.0;
+            isAvailable = (DateTime.UtcNow - observed).TotalMinutes < SOLNOTECAmbientWeather.cOfflineMinutes;
 
             // Outdoor conditions
             if (AmbientJson.number(data["tempf"]) is double temperatureValue)
@@ -315,7 +314,7 @@ namespace SOLNOTEC.Devices
                 if (rainRate > 0.0)
                     lastRainTime = observed;
                 isRaining = (lastRainTime != DateTime.MinValue &&
-                    (DateTime.UtcNow - lastRainTime).TotalMinutes < 10.0);
+                    (DateTime.UtcNow - lastRainTime).TotalMinutes < SOLNOTECAmbientWeather.cRainQuiet);
             }
 
             // Lightning is reported by some stations only.
