@@ -11,8 +11,8 @@ namespace SOLNOTEC.SDK.Device
     {
         public Action<string> onConsole;                        //progress information="text"
 
-        private readonly ICPLLCOwner owner_;                    //the extension
-        private readonly SOLNOTECListButtonsDevice device_;     //the device the list shows
+        protected readonly ICPLLCOwner owner_;                  //the extension
+        protected readonly SOLNOTECListButtonsDevice device_;   //the device the list shows
         protected SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList _list;
 
         public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number)
@@ -26,9 +26,5 @@ namespace SOLNOTEC.SDK.Device
         {
             return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList(owner_, device_.coverType, 0, item, number);
         }
-
-        protected SOLNOTECBaseDevice bfp() { return device_; }          //the device
-        protected ICPLLCOwner emt() { return owner_; }                  //the list's owner
-        protected SOLNOTECListButtonsDevice emu() { return device_; }   //the device, with its cover type
     }
 }

@@ -12,13 +12,13 @@ namespace SOLNOTEC.SDK.Device
 		}
 
 		/// <summary>
-		/// Logs the list's creation and returns an interlock list built with the cover type from
-		/// emu().
+		/// Logs the list's creation and returns an interlock list built with the device's cover
+		/// type.
 		/// </summary>
 		protected override SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
 		{
-			@onConsole?.Invoke(string.Format(SOLNOTEC.BaseClass.Localization.Language.Message.DEVICE_JOIN_CREATE_LIST,base.bfp().Name,item,number));
-			return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock(base.emt(),base.emu().coverType,100,item,number);
+			onConsole?.Invoke(string.Format(SOLNOTEC.BaseClass.Localization.Language.Message.DEVICE_JOIN_CREATE_LIST,device_.Name,item,number));
+			return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock(owner_,device_.coverType,100,item,number);
 		}
 
 		/// <summary>
@@ -36,7 +36,7 @@ namespace SOLNOTEC.SDK.Device
 		public void setMode(string mode)
 		{
 			// Logs first; if _list is not an interlock list, the mode change is silently skipped.
-			@onConsole?.Invoke("CPLLCSDKDeviceListInterlock " + base.bfp().Name + " setMode: " + mode);
+			onConsole?.Invoke("CPLLCSDKDeviceListInterlock " + device_.Name + " setMode: " + mode);
 			(_list as SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
 		}
 	}
