@@ -137,8 +137,8 @@ namespace SOLNOTEC.License
             flag2_ = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.driverLicenseRoot, SOLNOTECLicenseFiles.licenseFileName);
             foreach (SOLNOTECFileFlag f in new SOLNOTECFileFlag[] { flag_, flag2_ })
             {
-                f.onException = new Action<string, Exception>(cpFlagException);
-                f.onChanged = new Action<bool>(cpFlagChanged);
+                f.onException = cpFlagException;
+                f.onChanged = cpFlagChanged;
                 f.Start();
             }
 
@@ -147,8 +147,8 @@ namespace SOLNOTEC.License
 
             poll_ = new SOLNOTECPolling();
             poll_.lowPriority = false;
-            poll_.onException = new Action<string, Exception>(cpPollException);
-            poll_.onTimedout = new Action(cpAlsoOn);
+            poll_.onException = cpPollException;
+            poll_.onTimedout = cpAlsoOn;
             // The poll is started before the first direct call, so alsoOn is asked at once and
             // then on every tick.
             poll_.Start(30);
@@ -211,8 +211,7 @@ namespace SOLNOTEC.License
 
             // onChanged runs outside change_, so a handler that reads isOn or logs does not wait
             // on the lock.
-            var handler = onChanged;
-            if (handler != null) { handler(value); }
+            onChanged?.Invoke(value);
         }
 
         //-----------------------------------------------------------------------
@@ -225,7 +224,7 @@ namespace SOLNOTEC.License
 
             // no display callback supplied by the driver - show buffered lines on
             // the master's console
-            if (Logger.displayMessage == null) { Logger.displayMessage = new Action<string>(cpDisplay); }
+            if (Logger.displayMessage == null) { Logger.displayMessage = cpDisplay; }
         }
 
         private void cpFlagException(string where, Exception ex)
