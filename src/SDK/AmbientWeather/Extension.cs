@@ -409,10 +409,9 @@ namespace SOLNOTEC.SDK.AmbientWeather
                 // "Backyard", "Front" is rejected and "Backyard" binds its ID.
                 if (tDevice == String.Empty)
                 {
-                    string name = tStation;
-                    if (name != String.Empty && !name.Equals(station.Name, StringComparison.OrdinalIgnoreCase) && !name.Equals(station.ID, StringComparison.OrdinalIgnoreCase))
+                    if (tStation != String.Empty && !tStation.Equals(station.Name, StringComparison.OrdinalIgnoreCase) && !tStation.Equals(station.ID, StringComparison.OrdinalIgnoreCase))
                     {
-                        onConsole?.Invoke(ExtensionText.mismatchStart + station.Name + ExtensionText.mismatchName + station.ID + ExtensionText.mismatchID + name);
+                        onConsole?.Invoke(ExtensionText.mismatchStart + station.Name + ExtensionText.mismatchName + station.ID + ExtensionText.mismatchID + tStation);
                         return;
                     }
                     tDevice = station.ID;
